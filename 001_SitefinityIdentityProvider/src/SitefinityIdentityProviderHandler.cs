@@ -15,7 +15,6 @@ using Telerik.Security.Authentication;
 using Telerik.Security.Authentication.IdentityProviders;
 using Telerik.Security.Authentication.SimpleWebTokens;
 using Telerik.Security.Configuration;
-using Telerik.Sitefinity.Security.Claims.SWT;
 using SecurityToken = System.IdentityModel.Tokens.SecurityToken;
 
 namespace SitefinityIdentityProvider
@@ -152,7 +151,7 @@ namespace SitefinityIdentityProvider
                 removeParams = null;
                 tokenType = "Authorization: WRAP";
                 value = value.Substring(18).Trim('"');
-                return (!string.IsNullOrEmpty(value) && value.IndexOf(SWTParser.EncryptionLabel, StringComparison.OrdinalIgnoreCase) !=-1)? value.Base64Encode() : value;
+                return (!string.IsNullOrEmpty(value) && value.IndexOf(SwtParser.EncryptionLabel, StringComparison.OrdinalIgnoreCase) !=-1)? value.Base64Encode() : value;
             }
 
             tokenType = SwtWrapParam;
@@ -167,7 +166,7 @@ namespace SitefinityIdentityProvider
                     var bytes = Convert.FromBase64String(value);
                     value = InflateString(bytes);
                 }
-                return (value.IndexOf(SWTParser.EncryptionLabel, StringComparison.OrdinalIgnoreCase) != -1) ? value.Base64Encode() : value;
+                return (value.IndexOf(SwtParser.EncryptionLabel, StringComparison.OrdinalIgnoreCase) != -1) ? value.Base64Encode() : value;
             }
 
             removeParams = null;

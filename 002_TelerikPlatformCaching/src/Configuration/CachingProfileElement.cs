@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Configuration;
 using Telerik.Configuration;
 using Telerik.Platform.Core;
+using Telerik.Platform.Core.Converters;
 using System.Collections.Specialized;
 
 namespace Telerik.Platform.Caching.Configuration
@@ -27,7 +28,7 @@ namespace Telerik.Platform.Caching.Configuration
             }
         }
 
-        [TypeConverterAttribute(typeof(StringTypeConverter))] // from Telerik.Platform.Core namespace
+        [TypeConverterAttribute(typeof(StringTypeConverter))] // from Telerik.Platform.Core.Converters namespace
         [ConfigurationProperty("type", IsRequired = true)]
         public virtual Type Type
         {

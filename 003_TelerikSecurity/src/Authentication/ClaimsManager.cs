@@ -21,13 +21,13 @@ using System.ServiceModel.Channels;
 
 using Microsoft.IdentityModel.Claims;
 using Microsoft.IdentityModel.Configuration;
-using Microsoft.IdentityModel.Protocols.WSIdentity;
 using Microsoft.IdentityModel.Web;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Configuration;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
 using Microsoft.Practices.EnterpriseLibrary.Common.Configuration;
 using Microsoft.Practices.Unity;
+using ServiceConfiguration = Microsoft.IdentityModel.Configuration.ServiceConfiguration;
 
 
 namespace Telerik.Security.Authentication {

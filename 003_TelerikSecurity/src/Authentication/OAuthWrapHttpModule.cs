@@ -32,6 +32,8 @@ using Telerik.Platform.Core;
 using Telerik.Platform.Core.Web;
 using Telerik.Security.Authentication.SimpleWebTokens;
 using Telerik.Security.Configuration;
+using SessionSecurityToken = Microsoft.IdentityModel.Tokens.SessionSecurityToken;
+using SessionSecurityTokenHandler = Microsoft.IdentityModel.Tokens.SessionSecurityTokenHandler;
 
 #endregion
 

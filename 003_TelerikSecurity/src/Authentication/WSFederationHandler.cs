@@ -15,7 +15,7 @@ namespace Telerik.Security.Authentication
     using System.Xml.Serialization;
     using Telerik.Security;
 
-    public class WSFederationHandler : IssuerHttpHandler
+    public abstract class WSFederationHandler : IssuerHttpHandler
     {
         public WSFederationHandler(string scheme, string url)
             : base(scheme, url)

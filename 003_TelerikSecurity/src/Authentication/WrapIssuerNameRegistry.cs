@@ -7,8 +7,10 @@ namespace Telerik.Security.Authentication
     using System.Web;
     using System.Xml;
     using Telerik.Configuration;
+    using Telerik.Platform.Core;
     using Telerik.Security.Authentication.SimpleWebTokens;
     using Microsoft.IdentityModel.Tokens;
+    using ConfigurationBasedIssuerNameRegistry = Microsoft.IdentityModel.Tokens.ConfigurationBasedIssuerNameRegistry;
 
     /// <summary>
     /// The WrapIssuerNameRegistry validates issuer name against the configured trusted issuers

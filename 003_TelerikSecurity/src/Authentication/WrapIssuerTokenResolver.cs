@@ -6,7 +6,9 @@ using System.ServiceModel.Security;
 using System.Web;
 using Microsoft.IdentityModel.Tokens;
 using Telerik.Configuration;
+using Telerik.Platform.Core;
 using Telerik.Security.Configuration;
+using IssuerTokenResolver = Microsoft.IdentityModel.Tokens.IssuerTokenResolver;
 
 namespace Telerik.Security.Authentication
 {

@@ -6,7 +6,6 @@
 using System;
 using System.Web;
 using System.Web.Routing;
-using Telerik.Security.Services;
 using Telerik.Platform.Core;
 
 namespace Telerik.Security.Authentication.IdentityProviders

@@ -4,10 +4,8 @@ using System.Net;
 using System.Web;
 using System.Web.Script.Serialization;
 using Telerik.Platform.Core;
-using Telerik.Platform.Core.Configuration;
 using Telerik.Platform.Core.Converters;
 using Telerik.Platform.Core.Web;
-using Telerik.WebSolutions.Identity.ClaimsProvider;
 
 namespace Telerik.Security.Authentication.IdentityProviders
 {

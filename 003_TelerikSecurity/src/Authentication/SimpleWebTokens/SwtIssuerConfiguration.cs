@@ -8,14 +8,11 @@ using Microsoft.IdentityModel.Configuration;
 
 using Telerik.Platform.Core;
 using Telerik.Configuration;
-using Telerik.Providers.Caching;
 using Microsoft.IdentityModel.SecurityTokenService;
 using System.Security.Cryptography;
 using Telerik.Security.Configuration;
 
-using Telerik.Security.Authentication.SimpleWebTokens.Logging;
 using Telerik.Platform.Core.Logging;
-using Telerik.Security.Services;
 
 namespace Telerik.Security.Authentication.SimpleWebTokens
 {
