@@ -106,8 +106,8 @@ namespace Telerik.Security.Authentication
             Uri absolute;
             // A non-absolute string may contain a colon only after a '/', '?' or '#'. For example,
             // "a/b:c" passes because '/' comes before the colon, and text with no colon at all
-            // also passes.
-            if (!Uri.TryCreate(trimmed, UriKind.Absolute, out absolute))
+            // also passes. A path from the root is local too (Mono reads it as an absolute file URI).
+            if (!Uri.TryCreate(trimmed, UriKind.Absolute, out absolute) || trimmed.StartsWith("/", StringComparison.Ordinal))
                 return trimmed.IndexOf(':') < 0 || trimmed.IndexOfAny(new[] { '/', '?', '#' }) < trimmed.IndexOf(':') && trimmed.IndexOfAny(new[] { '/', '?', '#' }) >= 0;
 
             return (absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps) &&
