@@ -263,11 +263,11 @@ namespace Telerik.Security.Authentication.IdentityProviders
                 query = new NameValueCollection();
             }
 
-            query["error_reason"] = errorReason.UrlEncode();
+            query["error_reason"] = errorReason;
             if (!errorDescription.IsNullOrEmpty())
-                query["error_description"] = errorDescription.UrlEncode();
+                query["error_description"] = errorDescription;
             
-            context.Response.Redirect(url + query.ToQueryString(true, false), true);
+            context.Response.Redirect(url + query.ToQueryString(true, true), true);
         }
 
         /// <summary>

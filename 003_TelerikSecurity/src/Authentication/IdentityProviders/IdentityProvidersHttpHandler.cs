@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Reflection;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Security;
+using System.Xml;
 using Telerik.Configuration;
 using Telerik.Platform.Core;
 using Telerik.Security.Configuration;
@@ -185,7 +187,35 @@ namespace Telerik.Security.Authentication.IdentityProviders
 
         protected virtual string GetAtomMessage(IEnumerable<IdentityProviderInfo> identityProviders)
         {
-            throw new NotImplementedException();
+            string updated = XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc);
+            var sb = new StringBuilder();
+            sb.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>")
+                .AppendLine("<feed xmlns=\"http://www.w3.org/2005/Atom\">")
+                .AppendLine("\t<id>urn:identity-providers</id>")
+                .AppendLine("\t<title>Identity providers</title>")
+                .Append("\t<updated>").Append(updated).AppendLine("</updated>");
+
+            foreach (IdentityProviderInfo info in identityProviders)
+            {
+                sb.AppendLine("\t<entry>")
+                    .Append("\t\t<id>urn:identity-providers:").Append(SecurityElement.Escape(info.Name)).AppendLine("</id>")
+                    .Append("\t\t<title>").Append(SecurityElement.Escape(info.DisplayName)).AppendLine("</title>")
+                    .Append("\t\t<summary>").Append(SecurityElement.Escape(info.Name)).AppendLine("</summary>")
+                    .Append("\t\t<updated>").Append(updated).AppendLine("</updated>");
+                AppendAtomLink(sb, "alternate", info.LoginUrl);
+                AppendAtomLink(sb, "related", info.LogoutUrl);
+                AppendAtomLink(sb, "enclosure", info.ImageUrl);
+                sb.AppendLine("\t</entry>");
+            }
+            sb.AppendLine("</feed>");
+
+            return sb.ToString();
+        }
+
+        private static void AppendAtomLink(StringBuilder sb, string rel, string href)
+        {
+            if (!href.IsNullOrEmpty())
+                sb.Append("\t\t<link rel=\"").Append(rel).Append("\" href=\"").Append(SecurityElement.Escape(href)).AppendLine("\" />");
         }
 
         protected virtual void ReturnError(HttpContext context, string message)

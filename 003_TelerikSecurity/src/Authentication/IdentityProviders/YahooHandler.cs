@@ -142,7 +142,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 	        values["oauth_consumer_key"] = consumerKey;
 	        values["oauth_token"] = token.UrlEncode();
 	        values["oauth_signature_method"] = "HMAC-SHA1";
-	        values["oauth_signature"] = signature;
+	        values["oauth_signature"] = signature.UrlEncode();
 	        values["oauth_timestamp"] = timestamp;
 	        values["oauth_nonce"] = nonce;
 	        values["oauth_version"] = "1.0";
