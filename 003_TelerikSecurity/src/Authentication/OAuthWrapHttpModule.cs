@@ -276,7 +276,7 @@ namespace Telerik.Security.Authentication
 
                 if (queryString.Count > 0)
                 {
-                    callback += queryString.ToQueryString(true, false);
+                    callback += queryString.ToQueryString(true, true);
                 }
 
                 var issuerConfig = this.GetIssuerConfig();
