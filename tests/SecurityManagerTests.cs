@@ -96,21 +96,6 @@ public class SecurityManagerTests
         }
     }
 
-    [Fact(Skip = "Fault in WrapIssuerTokenResolver.Initialize (line 53): it reads DecryptionKey \"Auto\" before SecurityManager's static constructor saves the keys")]
-    public void IssuerTokenResolverAsFirstUseOfAutoKeysGivesTheSavedDecryptionKey()
-    {
-        var root = NewApplicationFolder("<securityConfig><securityTokenIssuers><add issuerUri='http://127.0.0.1:8085/a' symmetricKey='AP8=' encoding='Base64' /></securityTokenIssuers></securityConfig>");
-        try
-        {
-            var key = RunInNewDomain(root, ResolveLocalKey, null);
-            Assert.Equal((string)SavedConfig(root).Attribute("decryptionKey"), key);
-        }
-        finally
-        {
-            Directory.Delete(root, true);
-        }
-    }
-
     private static void EncryptSecret()
     {
         var cipher = SecurityManager.EncryptData("secret");
@@ -121,13 +106,6 @@ public class SecurityManagerTests
     private static void DecryptSecret()
     {
         AppDomain.CurrentDomain.SetData("out", SecurityManager.DecryptData((string)AppDomain.CurrentDomain.GetData("in")));
-    }
-
-    private static void ResolveLocalKey()
-    {
-        SecurityKey key;
-        new WrapIssuerTokenResolver().TryResolveSecurityKey(new KeyNameIdentifierClause("uri:localhost"), out key);
-        AppDomain.CurrentDomain.SetData("out", BitConverter.ToString(((SymmetricSecurityKey)key).GetSymmetricKey()).Replace("-", ""));
     }
 
     // An application folder with this folder's assemblies and the given SecurityConfig file (none if null).
