@@ -39,17 +39,19 @@ public class SiteFixture : IDisposable
     // e.g. http://127.0.0.1:8085/
     public string BaseUrl { get; }
 
-    public SiteResponse Get(string url, CookieContainer jar = null) => Send(url, null, jar);
+    public SiteResponse Get(string url, CookieContainer jar = null, IDictionary<string, string> headers = null) => Send(url, null, jar, headers);
 
     public SiteResponse Post(string url, IDictionary<string, string> form, CookieContainer jar = null) =>
         Send(url, string.Join("&", form.Select(p => HttpUtility.UrlEncode(p.Key) + "=" + HttpUtility.UrlEncode(p.Value))), jar);
 
     // GET (body null) or POST to a URL absolute or relative to BaseUrl.
-    private SiteResponse Send(string url, string body, CookieContainer jar)
+    private SiteResponse Send(string url, string body, CookieContainer jar, IDictionary<string, string> headers = null)
     {
         var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(BaseUrl), url));
         request.AllowAutoRedirect = false;
         request.CookieContainer = jar ?? new CookieContainer();
+        foreach (var header in headers ?? new Dictionary<string, string>())
+            request.Headers[header.Key] = header.Value;
         if (body != null)
         {
             request.Method = "POST";
