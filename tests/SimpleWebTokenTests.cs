@@ -51,6 +51,7 @@ public class SimpleWebTokenTests
             Lifetime = new Lifetime(past, past.AddHours(1))
         });
         AssertRefused(expired.RawToken, "The token has expired.");
+        AssertRefused(expired.RawToken + "&role=admin&ExpiresOn=4102444800", "The token signature is not valid.");
 
         AssertRefused(Issue("http://127.0.0.1:8087/other", new Claim("role", "user")).RawToken, "The token issuer \"http://127.0.0.1:8087/other\" has no known key.");
     }

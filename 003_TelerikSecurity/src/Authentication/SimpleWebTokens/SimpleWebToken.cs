@@ -48,8 +48,16 @@ namespace Telerik.Security.Authentication.SimpleWebTokens
             this.validFrom = validFrom;
             this.validTo = DateTime.MinValue;
 
+            // The signature is the last pair: all that follows "&HMACSHA256=" is its value, and
+            // only the pairs before it are read.
+            var unsignedToken = this.UnsignedToken;
+            if (unsignedToken.Length < rawToken.Length)
+            {
+                this.Signature = HttpUtility.UrlDecode(rawToken.Substring(unsignedToken.Length + SwtParser.EncryptionLabel.Length + 2));
+            }
+
             var pairs = new List<KeyValuePair<string, string>>();
-            foreach (var pair in rawToken.Split('&'))
+            foreach (var pair in unsignedToken.Split('&'))
             {
                 var index = pair.IndexOf('=');
                 if (index <= 0)
@@ -75,9 +83,6 @@ namespace Telerik.Security.Authentication.SimpleWebTokens
                             this.validTo = FromEpochSeconds(seconds);
                         }
 
-                        break;
-                    case SwtParser.EncryptionLabel:
-                        this.Signature = value;
                         break;
                 }
             }
