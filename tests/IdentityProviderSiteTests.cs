@@ -119,7 +119,9 @@ public class IdentityProviderSiteTests
     [Fact]
     public void WindowsSignsInTheHostsUserOnly()
     {
-        Assert.Equal(401, site.Get("/IdentityProviders/Windows" + start).Status);
+        var challenge = site.Get("/IdentityProviders/Windows" + start);
+        Assert.Equal(401, challenge.Status);
+        Assert.Equal("Basic realm=\"127.0.0.1\"", challenge.Headers["WWW-Authenticate"]);
         var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:Passw0rd!"));
         var response = site.Get("/IdentityProviders/Windows" + start, null, basic);
         Assert.StartsWith(Wrap + "?", response.Location);

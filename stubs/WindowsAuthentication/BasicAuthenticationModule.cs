@@ -1,5 +1,6 @@
 // Stand-in for the host's Windows authentication, which ASP.NET on Mono lacks: a request that
-// carries Basic credentials of a user of the membership store is authenticated as that user.
+// carries Basic credentials of a user of the membership store is authenticated as that user, and
+// a 401 response without a challenge of its own asks for them.
 using System;
 using System.Security.Principal;
 using System.Text;
@@ -13,6 +14,7 @@ namespace Stubs.WindowsAuthentication
         public void Init(HttpApplication application)
         {
             application.AuthenticateRequest += (sender, e) => Authenticate(((HttpApplication)sender).Context);
+            application.EndRequest += (sender, e) => Challenge(((HttpApplication)sender).Context);
         }
 
         public void Dispose()
@@ -28,6 +30,12 @@ namespace Stubs.WindowsAuthentication
             string[] credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(new[] { ':' }, 2);
             if (credentials.Length == 2 && Membership.ValidateUser(credentials[0], credentials[1]))
                 context.User = new GenericPrincipal(new GenericIdentity(credentials[0], "Windows"), new string[0]);
+        }
+
+        private static void Challenge(HttpContext context)
+        {
+            if (context.Response.StatusCode == 401 && context.Response.Headers["WWW-Authenticate"] == null)
+                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"" + context.Request.Url.Host + "\"");
         }
     }
 }
