@@ -64,109 +64,109 @@ namespace SignInServer
         {
             var raw = req.RawUrl.Split(new[] { '?' }, 2);
             var path = "/" + raw[0].Substring(basePath.Length);
-            var p = HttpUtility.ParseQueryString(raw.Length > 1 ? raw[1] : "");
+            var parameters = HttpUtility.ParseQueryString(raw.Length > 1 ? raw[1] : "");
             if (req.HttpMethod == "POST")
                 using (var reader = new StreamReader(req.InputStream))
-                    p = HttpUtility.ParseQueryString(reader.ReadToEnd());
+                    parameters = HttpUtility.ParseQueryString(reader.ReadToEnd());
             var service = path.Split('/')[1];
             var self = req.Url.GetLeftPart(UriPartial.Authority) + basePath;
-            Grant g;
+            Grant grant;
             switch (path)
             {
                 case "/google/auth":
                 case "/live/auth":
-                    if (!clients.Any(c => c[0] == p["client_id"]) || p["response_type"] != "code" || p["redirect_uri"] == null)
+                    if (!clients.Any(c => c[0] == parameters["client_id"]) || parameters["response_type"] != "code" || parameters["redirect_uri"] == null)
                     {
                         Send(res, 400, "text/plain", "Unknown client_id, or response_type is not code, or no redirect_uri.");
                     }
-                    else if (!Form(req, res, raw[0], p))
+                    else if (!Form(req, res, raw[0], parameters))
                     {
-                        var state = "&state=" + HttpUtility.UrlEncode(p["state"]);
-                        if (p["deny"] != null)
-                            res.Redirect(Append(p["redirect_uri"], "error=access_denied&error_description=" + HttpUtility.UrlEncode("The user denied access.") + state));
+                        var state = "&state=" + HttpUtility.UrlEncode(parameters["state"]);
+                        if (parameters["deny"] != null)
+                            res.Redirect(Append(parameters["redirect_uri"], "error=access_denied&error_description=" + HttpUtility.UrlEncode("The user denied access.") + state));
                         else
-                            res.Redirect(Append(p["redirect_uri"], "code=" + Issue(service + ":code", new Grant { Client = p["client_id"], Redirect = p["redirect_uri"], User = NewUser(p) }) + state));
+                            res.Redirect(Append(parameters["redirect_uri"], "code=" + Issue(service + ":code", new Grant { Client = parameters["client_id"], Redirect = parameters["redirect_uri"], User = NewUser(parameters) }) + state));
                     }
                     break;
                 case "/google/token":
                 case "/live/token":
-                    if (!clients.Any(c => c[0] == p["client_id"] && c[1] == p["client_secret"]))
+                    if (!clients.Any(c => c[0] == parameters["client_id"] && c[1] == parameters["client_secret"]))
                         Json(res, 400, new { error = "invalid_client", error_description = "Unknown client_id or wrong client_secret." });
-                    else if (p["grant_type"] != "authorization_code")
+                    else if (parameters["grant_type"] != "authorization_code")
                         Json(res, 400, new { error = "unsupported_grant_type", error_description = "Only authorization_code is supported." });
-                    else if ((g = Take(service + ":code:" + p["code"])) == null || g.Client != p["client_id"] || g.Redirect != p["redirect_uri"])
+                    else if ((grant = Take(service + ":code:" + parameters["code"])) == null || grant.Client != parameters["client_id"] || grant.Redirect != parameters["redirect_uri"])
                         Json(res, 400, new { error = "invalid_grant", error_description = "The code is unknown, used, or was issued to another client or redirect_uri." });
                     else
-                        Json(res, 200, new { access_token = Issue(service + ":token", new Grant { Client = g.Client, User = g.User }), token_type = "Bearer", expires_in = 3600 });
+                        Json(res, 200, new { access_token = Issue(service + ":token", new Grant { Client = grant.Client, User = grant.User }), token_type = "Bearer", expires_in = 3600 });
                     break;
                 case "/google/userinfo":
                 case "/live/me":
-                    if (!grants.TryGetValue(service + ":token:" + p["access_token"], out g))
+                    if (!grants.TryGetValue(service + ":token:" + parameters["access_token"], out grant))
                         Json(res, 401, new { error = "invalid_token" });
                     else if (service == "google")
-                        Json(res, 200, new { id = g.User.Id, name = g.User.Name, email = g.User.Email, given_name = Given(g.User), family_name = Family(g.User) });
+                        Json(res, 200, new { id = grant.User.Id, name = grant.User.Name, email = grant.User.Email, given_name = Given(grant.User), family_name = Family(grant.User) });
                     else
-                        Json(res, 200, new { id = g.User.Id, name = g.User.Name, emails = new { account = g.User.Email }, first_name = Given(g.User), last_name = Family(g.User) });
+                        Json(res, 200, new { id = grant.User.Id, name = grant.User.Name, emails = new { account = grant.User.Email }, first_name = Given(grant.User), last_name = Family(grant.User) });
                     break;
                 case "/yahoo/request_token":
-                    var client = clients.FirstOrDefault(c => c[0] == p["oauth_consumer_key"]);
-                    if (client == null || p["oauth_signature"] != OAuthEncode(client[1]) + "&" || p["oauth_callback"] == null)
+                    var client = clients.FirstOrDefault(c => c[0] == parameters["oauth_consumer_key"]);
+                    if (client == null || parameters["oauth_signature"] != OAuthEncode(client[1]) + "&" || parameters["oauth_callback"] == null)
                     {
                         Send(res, 401, "text/plain", "Unknown oauth_consumer_key, wrong oauth_signature or no oauth_callback.");
                     }
                     else
                     {
-                        g = new Grant { Client = client[0], Redirect = p["oauth_callback"], Secret = NewKey() };
-                        var token = Issue("yahoo:request", g);
-                        Send(res, 200, "application/x-www-form-urlencoded", "oauth_token=" + token + "&oauth_token_secret=" + g.Secret + "&oauth_expires_in=3600&xoauth_request_auth_url="
+                        grant = new Grant { Client = client[0], Redirect = parameters["oauth_callback"], Secret = NewKey() };
+                        var token = Issue("yahoo:request", grant);
+                        Send(res, 200, "application/x-www-form-urlencoded", "oauth_token=" + token + "&oauth_token_secret=" + grant.Secret + "&oauth_expires_in=3600&xoauth_request_auth_url="
                             + HttpUtility.UrlEncode(self + "yahoo/request_auth?oauth_token=" + token) + "&oauth_callback_confirmed=true");
                     }
                     break;
                 case "/yahoo/request_auth":
-                    if (!grants.TryGetValue("yahoo:request:" + p["oauth_token"], out g))
+                    if (!grants.TryGetValue("yahoo:request:" + parameters["oauth_token"], out grant))
                         Send(res, 400, "text/plain", "Unknown oauth_token.");
-                    else if (Form(req, res, raw[0], p))
+                    else if (Form(req, res, raw[0], parameters))
                         break;
-                    else if (p["deny"] != null)
-                        res.Redirect(Append(g.Redirect, "error_reason=user_denied&oauth_token=" + HttpUtility.UrlEncode(p["oauth_token"])));
+                    else if (parameters["deny"] != null)
+                        res.Redirect(Append(grant.Redirect, "error_reason=user_denied&oauth_token=" + HttpUtility.UrlEncode(parameters["oauth_token"])));
                     else
                     {
-                        g.User = NewUser(p);
-                        g.Verifier = NewKey();
-                        res.Redirect(Append(g.Redirect, "oauth_token=" + HttpUtility.UrlEncode(p["oauth_token"]) + "&oauth_verifier=" + g.Verifier));
+                        grant.User = NewUser(parameters);
+                        grant.Verifier = NewKey();
+                        res.Redirect(Append(grant.Redirect, "oauth_token=" + HttpUtility.UrlEncode(parameters["oauth_token"]) + "&oauth_verifier=" + grant.Verifier));
                     }
                     break;
                 case "/yahoo/get_token":
-                    if ((g = Take("yahoo:request:" + p["oauth_token"])) == null || g.User == null || g.Client != p["oauth_consumer_key"] || g.Verifier != p["oauth_verifier"]
-                        || p["oauth_signature"] != OAuthEncode(clients.First(c => c[0] == g.Client)[1]) + "&" + OAuthEncode(g.Secret))
+                    if ((grant = Take("yahoo:request:" + parameters["oauth_token"])) == null || grant.User == null || grant.Client != parameters["oauth_consumer_key"] || grant.Verifier != parameters["oauth_verifier"]
+                        || parameters["oauth_signature"] != OAuthEncode(clients.First(c => c[0] == grant.Client)[1]) + "&" + OAuthEncode(grant.Secret))
                     {
                         Send(res, 401, "text/plain", "Unknown or used oauth_token, or wrong oauth_consumer_key, oauth_verifier or oauth_signature.");
                     }
                     else
                     {
-                        var access = new Grant { Client = g.Client, Secret = NewKey(), User = g.User };
+                        var access = new Grant { Client = grant.Client, Secret = NewKey(), User = grant.User };
                         Send(res, 200, "application/x-www-form-urlencoded", "oauth_token=" + Issue("yahoo:token", access) + "&oauth_token_secret=" + access.Secret
-                            + "&oauth_expires_in=3600&xoauth_yahoo_guid=" + g.User.Id);
+                            + "&oauth_expires_in=3600&xoauth_yahoo_guid=" + grant.User.Id);
                     }
                     break;
                 case "/sts/login":
-                    client = clients.FirstOrDefault(c => c[0] == p["realm"]);
-                    if (client == null || p["redirect_uri"] == null || !p["redirect_uri"].StartsWith("/"))
+                    client = clients.FirstOrDefault(c => c[0] == parameters["realm"]);
+                    if (client == null || parameters["redirect_uri"] == null || !parameters["redirect_uri"].StartsWith("/"))
                     {
                         Send(res, 400, "text/plain", "Unknown realm, or redirect_uri is not a path starting with /.");
                     }
-                    else if (!Form(req, res, raw[0], p))
+                    else if (!Form(req, res, raw[0], parameters))
                     {
-                        var back = new Uri(new Uri(p["realm"]), p["redirect_uri"]).AbsoluteUri;
-                        if (p["deny"] != null)
+                        var back = new Uri(new Uri(parameters["realm"]), parameters["redirect_uri"]).AbsoluteUri;
+                        if (parameters["deny"] != null)
                             res.Redirect(Append(back, "error_reason=user_denied"));
                         else
-                            res.Redirect(Append(back, WrapToken(NewUser(p), p["realm"], client[1], self + "sts/", p["deflate"] == "true")));
+                            res.Redirect(Append(back, WrapToken(NewUser(parameters), parameters["realm"], client[1], self + "sts/", parameters["deflate"] == "true")));
                     }
                     break;
                 default:
                     if (path.StartsWith("/yahoo/profile/") && req.HttpMethod == "GET")
-                        YahooProfile(req, res, path.Substring("/yahoo/profile/".Length), raw[0], raw.Length > 1 ? raw[1] : "", p);
+                        YahooProfile(req, res, path.Substring("/yahoo/profile/".Length), raw[0], raw.Length > 1 ? raw[1] : "", parameters);
                     else
                         Send(res, 404, "text/plain", "Not found.");
                     break;
@@ -174,28 +174,28 @@ namespace SignInServer
         }
 
         /// <summary>Checks the request's OAuth 1.0 HMAC-SHA1 signature (RFC 5849 3.4) and answers with the token's user.</summary>
-        private static void YahooProfile(HttpListenerRequest req, HttpListenerResponse res, string guid, string rawPath, string query, NameValueCollection p)
+        private static void YahooProfile(HttpListenerRequest req, HttpListenerResponse res, string guid, string rawPath, string query, NameValueCollection parameters)
         {
-            Grant g;
-            if (!grants.TryGetValue("yahoo:token:" + p["oauth_token"], out g) || g.Client != p["oauth_consumer_key"] || p["oauth_signature_method"] != "HMAC-SHA1")
+            Grant grant;
+            if (!grants.TryGetValue("yahoo:token:" + parameters["oauth_token"], out grant) || grant.Client != parameters["oauth_consumer_key"] || parameters["oauth_signature_method"] != "HMAC-SHA1")
             {
                 Send(res, 401, "text/plain", "Unknown oauth_token or oauth_consumer_key, or oauth_signature_method is not HMAC-SHA1.");
                 return;
             }
-            var parameters = query.Split('&').Where(s => s.Length > 0).Select(s => s.Split(new[] { '=' }, 2))
+            var signedParameters = query.Split('&').Where(s => s.Length > 0).Select(s => s.Split(new[] { '=' }, 2))
                 .Select(a => new { Name = OAuthEncode(HttpUtility.UrlDecode(a[0])), Value = OAuthEncode(a.Length > 1 ? HttpUtility.UrlDecode(a[1]) : "") })
                 .Where(a => a.Name != "oauth_signature")
                 .OrderBy(a => a.Name, StringComparer.Ordinal).ThenBy(a => a.Value, StringComparer.Ordinal);
             var baseString = "GET&" + OAuthEncode(req.Url.Scheme + "://" + req.Url.Authority.ToLowerInvariant() + rawPath)
-                + "&" + OAuthEncode(string.Join("&", parameters.Select(a => a.Name + "=" + a.Value)));
-            var key = OAuthEncode(clients.First(c => c[0] == g.Client)[1]) + "&" + OAuthEncode(g.Secret);
+                + "&" + OAuthEncode(string.Join("&", signedParameters.Select(a => a.Name + "=" + a.Value)));
+            var key = OAuthEncode(clients.First(c => c[0] == grant.Client)[1]) + "&" + OAuthEncode(grant.Secret);
             var signature = Convert.ToBase64String(new HMACSHA1(Encoding.UTF8.GetBytes(key)).ComputeHash(Encoding.UTF8.GetBytes(baseString)));
-            if (p["oauth_signature"] != signature)
+            if (parameters["oauth_signature"] != signature)
                 Send(res, 401, "text/plain", "Invalid OAuth signature.");
-            else if (guid != g.User.Id)
+            else if (guid != grant.User.Id)
                 Send(res, 403, "text/plain", "The guid is not the token's user.");
             else
-                Json(res, 200, new { profile = new { guid = g.User.Id, name = g.User.Name, givenName = Given(g.User), familyName = Family(g.User), emails = new[] { new { handle = g.User.Email, primary = true } } } });
+                Json(res, 200, new { profile = new { guid = grant.User.Id, name = grant.User.Name, givenName = Given(grant.User), familyName = Family(grant.User), emails = new[] { new { handle = grant.User.Email, primary = true } } } });
         }
 
         /// <summary>The wrap_access_token query of an OAuth WRAP answer: a simple web token signed with HMAC-SHA256, raw-deflated when asked.</summary>
@@ -218,11 +218,11 @@ namespace SignInServer
         }
 
         /// <summary>On GET, answers with the sign-in form (the query kept as hidden fields) and returns true.</summary>
-        private static bool Form(HttpListenerRequest req, HttpListenerResponse res, string path, NameValueCollection p)
+        private static bool Form(HttpListenerRequest req, HttpListenerResponse res, string path, NameValueCollection parameters)
         {
             if (req.HttpMethod != "GET") return false;
-            var hidden = string.Concat(p.AllKeys.Where(k => k != null).Select(k =>
-                "<input type=\"hidden\" name=\"" + HttpUtility.HtmlAttributeEncode(k) + "\" value=\"" + HttpUtility.HtmlAttributeEncode(p[k]) + "\">"));
+            var hidden = string.Concat(parameters.AllKeys.Where(k => k != null).Select(k =>
+                "<input type=\"hidden\" name=\"" + HttpUtility.HtmlAttributeEncode(k) + "\" value=\"" + HttpUtility.HtmlAttributeEncode(parameters[k]) + "\">"));
             Send(res, 200, "text/html; charset=utf-8", "<!DOCTYPE html><html><head><title>Sign in</title></head><body><form method=\"post\" action=\"" + HttpUtility.HtmlAttributeEncode(path) + "\">"
                 + hidden + "<p><label>Name <input name=\"name\"></label></p><p><label>E-mail <input name=\"email\"></label></p>"
                 + "<input type=\"submit\" value=\"Sign in\"> <input type=\"submit\" name=\"deny\" value=\"Deny\"></form></body></html>");
@@ -230,11 +230,11 @@ namespace SignInServer
         }
 
         /// <summary>The user of the posted form; the id is derived from the e-mail, so it is the same on every sign-in.</summary>
-        private static User NewUser(NameValueCollection p)
+        private static User NewUser(NameValueCollection parameters)
         {
-            var email = (p["email"] ?? "").Trim();
+            var email = (parameters["email"] ?? "").Trim();
             var hash = new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(email.ToLowerInvariant()));
-            return new User { Id = Hex(hash.Take(16)), Name = (p["name"] ?? "").Trim(), Email = email };
+            return new User { Id = Hex(hash.Take(16)), Name = (parameters["name"] ?? "").Trim(), Email = email };
         }
 
         private static string Given(User user) { return user.Name.Split(new[] { ' ' }, 2)[0]; }
@@ -251,9 +251,9 @@ namespace SignInServer
         /// <summary>Removes and returns a single-use grant, or null.</summary>
         private static Grant Take(string key)
         {
-            Grant g;
-            if (grants.TryGetValue(key, out g)) grants.Remove(key);
-            return g;
+            Grant grant;
+            if (grants.TryGetValue(key, out grant)) grants.Remove(key);
+            return grant;
         }
 
         private static string NewKey()

@@ -11,11 +11,8 @@ namespace Microsoft.IdentityModel.Protocols.WSTrust
         public BinaryExchange(byte[] binaryData, Uri valueType)
         {
             this.BinaryData = binaryData;
-            this.ValueType = valueType;
         }
 
         public byte[] BinaryData { get; private set; }
-
-        public Uri ValueType { get; private set; }
     }
 }

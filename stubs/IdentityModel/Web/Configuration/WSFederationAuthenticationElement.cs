@@ -20,11 +20,6 @@ namespace Microsoft.IdentityModel.Web.Configuration
             get { return this.Get("issuer"); }
         }
 
-        public string Realm
-        {
-            get { return this.Get("realm"); }
-        }
-
         public string AuthenticationType
         {
             get { return this.Get("authenticationType"); }
