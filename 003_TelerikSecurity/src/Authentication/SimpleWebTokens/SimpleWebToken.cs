@@ -18,6 +18,8 @@ namespace Telerik.Security.Authentication.SimpleWebTokens
         internal const string AudienceLabel = "Audience";
         internal const string ExpiresOnLabel = "ExpiresOn";
 
+        private const string SignaturePrefix = "&" + SwtParser.EncryptionLabel + "=";
+
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         private readonly string id = "_" + Guid.NewGuid().ToString("N");
@@ -53,7 +55,7 @@ namespace Telerik.Security.Authentication.SimpleWebTokens
             var unsignedToken = this.UnsignedToken;
             if (unsignedToken.Length < rawToken.Length)
             {
-                this.Signature = HttpUtility.UrlDecode(rawToken.Substring(unsignedToken.Length + SwtParser.EncryptionLabel.Length + 2));
+                this.Signature = HttpUtility.UrlDecode(rawToken.Substring(unsignedToken.Length + SignaturePrefix.Length));
             }
 
             var pairs = new List<KeyValuePair<string, string>>();
@@ -139,7 +141,7 @@ namespace Telerik.Security.Authentication.SimpleWebTokens
         {
             get
             {
-                var index = this.RawToken.IndexOf("&" + SwtParser.EncryptionLabel + "=", StringComparison.Ordinal);
+                var index = this.RawToken.IndexOf(SignaturePrefix, StringComparison.Ordinal);
                 return index == -1 ? this.RawToken : this.RawToken.Substring(0, index);
             }
         }
