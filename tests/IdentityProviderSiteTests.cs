@@ -108,6 +108,14 @@ public class IdentityProviderSiteTests
     }
 
     [Fact]
+    public void StsReturnsOnlyWithinTheSite()
+    {
+        var jar = new CookieContainer();
+        var state = Convert.ToBase64String(Encoding.UTF8.GetBytes("http://example.org/x"));
+        Assert.Equal("/x", site.Get(Regex.Replace(Through("Sts", jar, "sam", "sam@example.org"), "state=[^&]*", "state=" + E(state)), jar).Location);
+    }
+
+    [Fact]
     public void LocalLoginUrlLeadsThroughTheSignInFormToTheRelyingParty()
     {
         var entry = XDocument.Parse(site.Get("/IdentityProviders/list.atom" + start).Body).Root.Elements(Atom + "entry").First();

@@ -93,7 +93,7 @@ namespace SitefinityIdentityProvider
 
             if (!String.IsNullOrEmpty(decodedcallback))
             {
-                context.Response.Redirect(decodedcallback, false);
+                context.Response.Redirect(new Uri(context.Request.Url, decodedcallback).PathAndQuery, false);
             }
         }
 
