@@ -108,11 +108,36 @@ public class IdentityProviderSiteTests
     }
 
     [Fact]
+    public void ExternalUserKeepsItsOwnAccountOnly()
+    {
+        // Without an e-mail, the second sign-in finds the account of the first.
+        for (var i = 0; i < 2; i++)
+        {
+            var jar = new CookieContainer();
+            Assert.Equal("Nemo NoMail", Claims(site.Get(site.Get(Through("Google", jar, "Nemo NoMail", ""), jar).Location, jar))[Claim + "name"]);
+        }
+        // The e-mail of this site's admin does not make the provider's user the admin.
+        var other = new CookieContainer();
+        Assert.Equal(500, site.Get(Through("Google", other, "Mallory", "admin@example.com"), other).Status);
+    }
+
+    [Fact]
     public void StsReturnsOnlyWithinTheSite()
     {
         var jar = new CookieContainer();
         var state = Convert.ToBase64String(Encoding.UTF8.GetBytes("http://example.org/x"));
         Assert.Equal("/x", site.Get(Regex.Replace(Through("Sts", jar, "sam", "sam@example.org"), "state=[^&]*", "state=" + E(state)), jar).Location);
+    }
+
+    [Fact]
+    public void ProvidersAreNotSentTheSessionId()
+    {
+        // The relying party's state is the session id of the AuthSession cookie, which this site shares.
+        var jar = new CookieContainer();
+        var session = Regex.Match(site.Get(client, jar).Location, "wrap_client_state=([0-9A-F]{64})").Groups[1].Value;
+        Assert.NotEmpty(session);
+        Assert.NotEqual(session, Query(site.Get("/IdentityProviders/LiveId" + start, jar).Location)["state"]);
+        Assert.DoesNotContain(session, Encoding.UTF8.GetString(Convert.FromBase64String(Query(site.Get("/IdentityProviders/Google" + start, jar).Location)["state"])));
     }
 
     [Fact]
@@ -163,5 +188,7 @@ public class IdentityProviderSiteTests
         remembered.Add(jar.GetCookies(new Uri(site.BaseUrl))["iden_prov"]);
         var response = site.Get(Wrap + "?wrap_client_id=" + E(client) + "&wrap_callback=" + E(client), remembered);
         Assert.Matches("^http://127\\.0\\.0\\.1:\\d+/live/auth\\?", response.Location);
+        // Also without a callback, when the code is to be shown on a page.
+        Assert.Matches("^http://127\\.0\\.0\\.1:\\d+/live/auth\\?", site.Get(Wrap + "?wrap_client_id=" + E(client), remembered).Location);
     }
 }

@@ -73,6 +73,7 @@ public class TokenServiceSiteTests
     public void SignInShowsFormAgainOnWrongPasswordAndSetsCookieOnRightOne()
     {
         Assert.Contains("name=\"password\"", site.Get(SignIn).Body);
+        Assert.Contains("action=\"" + SignIn + "?ReturnUrl=%2F&amp;lang=en\"", site.Get(SignIn + "?ReturnUrl=%2F&lang=en").Body);
         var response = site.Post(SignIn, Form("username", "admin", "password", "bad"));
         Assert.Equal("Wrong username or password.", response.Headers["X-Authentication-Error"]);
         Assert.Contains("name=\"password\"", response.Body);

@@ -76,7 +76,7 @@ namespace Stubs.Membership
                     Password = string.IsNullOrEmpty(password) ? null : password,
                     Email = email,
                     IsApproved = isApproved,
-                    Key = Guid.NewGuid(),
+                    Key = providerUserKey is Guid ? (Guid)providerUserKey : Guid.NewGuid(),
                     Created = DateTime.Now
                 };
                 this.users.Add(username, user);

@@ -2,6 +2,9 @@
 
 using System;
 using System.Collections.Specialized;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 using System.Web.Security;
 using Microsoft.IdentityModel.Claims;
@@ -150,7 +153,7 @@ namespace Telerik.Security.Authentication
                 provider = Membership.Provider;
             }
 
-            return provider.ValidateUser(username, password);
+            return provider != null && provider.ValidateUser(username, password);
         }
 
         public virtual IClaimsPrincipal GetClaimsPrincipal(string username, string authenticationType, string issuer, string domain = "")
@@ -192,7 +195,7 @@ namespace Telerik.Security.Authentication
                 provider = Membership.Provider;
             }
 
-            var user = provider.GetUser(username, true);
+            var user = provider == null ? null : provider.GetUser(username, true);
             
             if (user != null && user.IsApproved && !user.IsLockedOut)
             {
@@ -238,33 +241,21 @@ namespace Telerik.Security.Authentication
             }
 
             var email = claims["http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress"];
-            string userName;
 
-            if (email.IsNullOrEmpty())
-            {
-                userName = null;
-            }
-            else
-            {
-                userName = provider.GetUserNameByEmail(email);
-            }          
-
-            MembershipUser user;
+            // The identity provider's user has the account made at its first sign-in, whose key comes from the provider and the name identifier.
+            var userKey = new Guid(new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(identityProvider + "\\" + nameIdentifier)).Take(16).ToArray());
+            var user = provider.GetUser(userKey, false);
             
-            if (userName.IsNullOrEmpty())
+            if (user == null)
             {
                 MembershipCreateStatus createStatus;
                 
-                user = provider.CreateUser(claimValue, null, email, null, null, true, null, out createStatus);
+                user = provider.CreateUser(claimValue, null, email, null, null, true, userKey, out createStatus);
 
                 if (createStatus != MembershipCreateStatus.Success)
                 {
                     throw new InvalidOperationException("Could not create user. Reason: {0}".Arrange(createStatus.ToString()));
                 }
-            }
-            else
-            {
-                user = provider.GetUser(userName, false);
             }
 
             if (this.UpdateUser(user, claims))

@@ -366,7 +366,7 @@ namespace Telerik.Security.Authentication
                     if (security.RelyingParties.TryGetValue(message.ClientId, out relyingParty))
                     {
                         var provider = Sys.Resolve<IdentityProviderHandler>(idenProv.Value.ToLowerInvariant());
-                        var redirectUrl = provider.GetInitialUrl(context, relyingParty, SchemeName, message.Callback.AbsoluteUri, message.ClientState);
+                        var redirectUrl = provider.GetInitialUrl(context, relyingParty, SchemeName, message.Callback == null ? null : message.Callback.AbsoluteUri, message.ClientState);
                         context.Response.Redirect(redirectUrl, true);
                     }
                 }
@@ -403,7 +403,7 @@ namespace Telerik.Security.Authentication
                         sb.Append("?");
                     else
                         sb.Append("&");
-                    sb.Append("ReturnUrl=").Append(message.Callback.AbsoluteUri);
+                    sb.Append("ReturnUrl=").Append(message.Callback.AbsoluteUri.UrlEncode());
                 }
             }
             else

@@ -74,7 +74,7 @@ namespace Telerik.Security.Authentication {
             else {
                 var asm = typeof(SignInFormHandler).Assembly;
                 string form = asm.GetManifestResourceString("Telerik.Security.Authentication.LoginForm.htm");
-                context.Response.Write(form.Arrange(context.Request.RawUrl, errorMessage ?? ""));
+                context.Response.Write(form.Arrange(HttpUtility.HtmlAttributeEncode(context.Request.RawUrl), errorMessage ?? ""));
             }
         }
 

@@ -181,7 +181,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 			// Decode state from url
 			string[] decodedState = this.DecodeCompleteState(context);
 
-			if (decodedState != null && decodedState.Length == 2 && decodedState[1] == ClaimsManager.GetSessionId(context, false))
+			if (decodedState != null && decodedState.Length == 2 && decodedState[1] == SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false)))
 			{
 				return true;
 			}
@@ -208,7 +208,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 		{
 			var issuerUrl = Sys.Resolve<IssuerHttpHandler>(scheme.ToLowerInvariant()).GetCallbackUrl(relyingParty, callback, state);
 
-			string sessionId = ClaimsManager.GetSessionId(context, false);
+			string sessionId = SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false));
 			string completeState = Convert.ToBase64String(Encoding.UTF8.GetBytes(issuerUrl + @"::" + sessionId));
 
 			return completeState;

@@ -132,7 +132,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 		protected virtual bool ValidateState(HttpContext context)
         {
             var state = context.Request.QueryString["state"];
-			if(state == ClaimsManager.GetSessionId(context, false))
+			if(state == SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false)))
 				return true;
 			
 			throw new HttpException(400, "Invalid client state.");
@@ -155,7 +155,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
                .Append("?client_id=").Append(config.ClientId.UrlEncode())
                .Append("&redirect_uri=").Append(uri.UrlEncode())
                .Append("&scope=").Append(config.Scope.UrlEncode())
-               .Append("&state=").Append(ClaimsManager.GetSessionId(context, false))
+               .Append("&state=").Append(SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false)).UrlEncode())
                .Append("&access_type=online")
                .Append("&approval_prompt=auto")
                .Append("&response_type=code");
