@@ -189,12 +189,13 @@ namespace Telerik.Security
             {
                 if (tripleDes == null)
                 {
-                    tripleDes = new TripleDESCryptoServiceProvider();
-                    int len = tripleDes.Key.Length;
+                    var provider = new TripleDESCryptoServiceProvider();
+                    int len = provider.Key.Length;
                     String key = Config.Get<SecurityConfig>().DecryptionKey;
                     while (key.Length / 2 < len) key += key;
 
-                    tripleDes.Key = HexToByte(key.Left(len * 2));
+                    provider.Key = HexToByte(key.Left(len * 2));
+                    tripleDes = provider;
                 }
                 return tripleDes;
             }

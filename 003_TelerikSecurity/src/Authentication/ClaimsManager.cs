@@ -45,9 +45,8 @@ namespace Telerik.Security.Authentication {
       Sys.Container.RegisterType<ClaimsResolver>(new ContainerControlledLifetimeManager(), new InjectionConstructor());
     }
     public static void SendUnauthorizedResponse(HttpContextBase context, bool includeBasicAuth = false) {
-      using (HttpApplication app = (HttpApplication)context.GetService(typeof(HttpApplication))) {
-        SendUnauthorizedResponse(app.Context, includeBasicAuth);
-      }
+      HttpApplication app = (HttpApplication)context.GetService(typeof(HttpApplication));
+      SendUnauthorizedResponse(app.Context, includeBasicAuth);
     }
 
     public static void SendUnauthorizedResponse(HttpContext context, bool includeBasicAuth = false) {
@@ -114,7 +113,7 @@ namespace Telerik.Security.Authentication {
 
       string oauth20Id = names.OAuth20.ToLowerInvariant();
       string oauth20Url = relativeServiceRoot + names.OAuth20;
-      Sys.Container.RegisterType<IssuerHttpHandler, OAuth20Handler>(oauth20Id, new ContainerControlledLifetimeManager(), new InjectionConstructor(names.Wrap09, oauth20Url));
+      Sys.Container.RegisterType<IssuerHttpHandler, OAuth20Handler>(oauth20Id, new ContainerControlledLifetimeManager(), new InjectionConstructor(names.OAuth20, oauth20Url));
 
       string wsfedId = names.WSFederation.ToLowerInvariant();
       string wsfedUrl = relativeServiceRoot + names.WSFederation;
@@ -177,11 +176,11 @@ namespace Telerik.Security.Authentication {
           String providerUrl = providersRoot + provider.Name;
           Sys.Container.RegisterType(typeof(IdentityProviderHandler), provider.IdentityProviderHandler, provider.Name.ToLowerInvariant(),
             new ContainerControlledLifetimeManager(), new InjectionConstructor(provider.Name, providerUrl));
-          if (builder.Length > 0) {
-            builder.Append('|');
-          }
-          builder.Append("(^").Append(provider.Name).Append("$)");
         }
+        if (builder.Length > 0) {
+          builder.Append('|');
+        }
+        builder.Append("(^").Append(provider.Name).Append("$)");
       }
       if (builder.Length > 0) {
         builder.Append('|');

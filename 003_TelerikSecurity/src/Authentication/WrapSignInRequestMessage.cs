@@ -67,7 +67,7 @@ namespace Telerik.Security.Authentication
                 }
                 else
                 {
-                    this.SetUriParameter("wrap_client_id", value);
+                    this.SetParameter("wrap_client_id", value);
                 }
             }
         }

@@ -28,7 +28,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
         public static NameValueCollection GetCleanedNameValueCollection(NameValueCollection requestQueryString)
         {
             NameValueCollection cleanedNameValueCollection = new NameValueCollection(requestQueryString);
-            if (cleanedNameValueCollection.HasKeys())
+            if (cleanedNameValueCollection.Count > 0)
             {
                 // A bare entry such as "flag" in "?flag&x=1" sits under a null key and is dropped
                 // here.
