@@ -208,8 +208,8 @@ namespace Telerik.Security.Authentication.IdentityProviders
 		{
 			var issuerUrl = Sys.Resolve<IssuerHttpHandler>(scheme.ToLowerInvariant()).GetCallbackUrl(relyingParty, callback, state);
 
-			string sessionId = SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false));
-			string completeState = Convert.ToBase64String(Encoding.UTF8.GetBytes(issuerUrl + @"::" + sessionId));
+			string sessionHash = SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false));
+			string completeState = Convert.ToBase64String(Encoding.UTF8.GetBytes(issuerUrl + @"::" + sessionHash));
 
 			return completeState;
 		}
