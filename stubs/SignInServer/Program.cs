@@ -1,5 +1,5 @@
 // A stand-in for the external sign-in services (Google, Live and Yahoo, and the token service
-// that part 001 signs in with), for local runs and tests. Each call is answered with what the
+// that SitefinityIdentityProviderHandler signs in with), for local runs and tests. Each call is answered with what the
 // identity provider handlers read, computed from the request; users, codes and tokens live in memory.
 // Usage: SignInServer.exe <HttpListener prefix> <path of the token service site's SecurityConfig.config>
 using System;
