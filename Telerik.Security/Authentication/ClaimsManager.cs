@@ -194,10 +194,10 @@ namespace Telerik.Security.Authentication {
     }
 
     public static void ConfigureValidationCodesCache() {
-      if (!Sys.IsTypeRegistered<ICacheManager>("STS-VerificationCodes")) {
-        Sys.ConfigureContainer("STS-VerificationCodes", (ConfigurationSourceBuilder configBuilder) =>
+      if (!Sys.IsTypeRegistered<ICacheManager>(SecurityConst.ValidationCodesCacheName)) {
+        Sys.ConfigureContainer(SecurityConst.ValidationCodesCacheName, (ConfigurationSourceBuilder configBuilder) =>
         configBuilder.ConfigureCaching().
-        ForCacheManagerNamed("STS-VerificationCodes").
+        ForCacheManagerNamed(SecurityConst.ValidationCodesCacheName).
           WithOptions.
             PollWhetherItemsAreExpiredIntervalSeconds(60).
             StartScavengingAfterItemCount(1000).

@@ -358,7 +358,7 @@ namespace Telerik.Security.Authentication
             }
             if (principal == null)
             {
-                var idenProv = context.Request.Cookies["iden_prov"];
+                var idenProv = context.Request.Cookies[IdentityProviderHandler.IdentityProviderCookieName];
                 if (idenProv != null && !String.IsNullOrEmpty(idenProv.Value))
                 {
                     RelyingPartyElement relyingParty;
@@ -479,7 +479,7 @@ namespace Telerik.Security.Authentication
                         if (cache == null)
                         {
                             ClaimsManager.ConfigureValidationCodesCache();
-                            cache = Sys.GetCacheManager("STS-VerificationCodes");
+                            cache = Sys.GetCacheManager(SecurityConst.ValidationCodesCacheName);
                         }
                     }
                 }

@@ -18,6 +18,7 @@ namespace Telerik.Security.Authentication
     using System.Web.Security;
     using Telerik.Platform.Core;
     using Telerik.Security;
+    using Telerik.Security.Authentication.IdentityProviders;
 
     public class SignOutHandler : IssuerHttpHandler
     {
@@ -65,14 +66,14 @@ namespace Telerik.Security.Authentication
             context.Response.Cookies.Add(cookie);
 
             // overwrite issuer cookie
-            cookie = new HttpCookie("iden_prov", noCookieValue)
+            cookie = new HttpCookie(IdentityProviderHandler.IdentityProviderCookieName, noCookieValue)
             {
                 Expires = new DateTime(1999, 10, 12)
             };
 
             // The identity-provider cookie gets only a name and a past expiry, so it uses the
             // default path and domain. It is replaced the same way as the forms cookie.
-            context.Response.Cookies.Remove("iden_prov");
+            context.Response.Cookies.Remove(IdentityProviderHandler.IdentityProviderCookieName);
             context.Response.Cookies.Add(cookie);
 
             // The redirect happens only when IsLocalUrl accepts ReturnUrl. Otherwise

@@ -79,7 +79,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
         public virtual string ProviderName { get; set; }
         /// <summary>
         /// Builds the cache lazily, once per instance: ClaimsManager.ConfigureValidationCodesCache
-        /// runs first, and then the "STS-VerificationCodes" manager is fetched under syncLock.
+        /// runs first, and then the SecurityConst.ValidationCodesCacheName manager is fetched under syncLock.
         /// </summary>
         protected ICacheManager Cache
         {
@@ -92,7 +92,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
                         if (cache == null)
                         {
                             ClaimsManager.ConfigureValidationCodesCache();                            
-                            cache = Sys.GetCacheManager("STS-VerificationCodes");
+                            cache = Sys.GetCacheManager(SecurityConst.ValidationCodesCacheName);
                         }
                     }
                 }
