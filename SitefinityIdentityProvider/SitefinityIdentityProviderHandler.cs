@@ -45,7 +45,7 @@ namespace SitefinityIdentityProvider
             var callbackUrl = Sys.Resolve<IssuerHttpHandler>(scheme.ToLowerInvariant()).GetCallbackUrl(relyingParty, callback, state);
 
             callbackUrl = Convert.ToBase64String(Encoding.UTF8.GetBytes(callbackUrl));
-            var returnUrl = new Uri(System.Web.HttpContext.Current.Request.Url, this.Url).AbsoluteUri + "?state=" + callbackUrl.UrlEncode();
+            var returnUrl = new Uri(HttpContext.Current.Request.Url, this.Url).AbsoluteUri + "?state=" + callbackUrl.UrlEncode();
             var idp = this.GetConfig();
             var reqString = new StringBuilder();
             returnUrl = "/" + new Uri(idp.ClientId).MakeRelativeUri(new Uri(returnUrl)).ToString();
@@ -58,8 +58,7 @@ namespace SitefinityIdentityProvider
 				.Append("&deflate=")
                 .Append("true".UrlEncode());
 
-			string url = reqString.ToString();
-            return url;
+            return reqString.ToString();
         }
 
         #endregion
@@ -121,8 +120,7 @@ namespace SitefinityIdentityProvider
             string[] removeParams;
             var jsonToken = this.GetRawToken(context.Request.QueryString, out tokenType, out removeParams);
             var simpleReader = WrapInsideBinarySecurityToken(jsonToken);
-            var result = this.ReadToken(simpleReader);
-            return result;
+            return this.ReadToken(simpleReader);
         }
 
         private XmlReader WrapInsideBinarySecurityToken(string base64Token)
@@ -139,8 +137,7 @@ namespace SitefinityIdentityProvider
         private SecurityToken ReadToken(XmlReader reader)
         {
             var handler = new SimpleWebTokenHandler();
-            var securityToken = handler.ReadToken(reader);
-            return securityToken;
+            return handler.ReadToken(reader);
         }
 
         private string GetRawToken(NameValueCollection colleciton, out string tokenType, out string[] removeParams)
@@ -161,7 +158,7 @@ namespace SitefinityIdentityProvider
             {
                 removeParams = new[] { SwtWrapParam, "wrap_access_token_expires_in", "wrap_deflated" };
 
-                if ("true".Equals(colleciton["wrap_deflated"], System.StringComparison.OrdinalIgnoreCase))
+                if ("true".Equals(colleciton["wrap_deflated"], StringComparison.OrdinalIgnoreCase))
                 {
                     var bytes = Convert.FromBase64String(value);
                     value = InflateString(bytes);

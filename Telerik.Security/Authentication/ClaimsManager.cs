@@ -189,7 +189,7 @@ namespace Telerik.Security.Authentication {
       RouteValueDictionary defaultValues = new RouteValueDictionary() { { "ProviderName", "list" } };
       RouteValueDictionary urlMask = new RouteValueDictionary() { { "ProviderName", builder.ToString() } };
 
-      Route route = new Route(root + "{ProviderName}/{*Params}", defaultValues, urlMask, new Telerik.Security.Authentication.IdentityProviders.IdentityProviderRouteHandler());
+      Route route = new Route(root + "{ProviderName}/{*Params}", defaultValues, urlMask, new IdentityProviderRouteHandler());
       routes.Add("IdentityProviders", route);
     }
 
@@ -224,9 +224,8 @@ namespace Telerik.Security.Authentication {
           }
           String rawId = SecurityManager.GetRandomKey(32);
           String cypherId = SecurityManager.EncryptData(rawId);
-          cookie = new HttpCookie("AuthSession", SecurityManager.EncryptData(rawId));
+          cookie = new HttpCookie("AuthSession", cypherId);
           cookie.HttpOnly = true;
-          cookie.Value = cypherId;
           context.Response.Cookies.Add(cookie);
           if (encrypted) {
             return cypherId;
@@ -279,7 +278,7 @@ namespace Telerik.Security.Authentication {
       return String.Empty;
     }
 
-    public static IClaimsIdentity GetClaimsIdentity(System.Web.Security.MembershipUser user, String authenticationType, String issuer) {
+    public static IClaimsIdentity GetClaimsIdentity(MembershipUser user, String authenticationType, String issuer) {
       return Resolver.GetClaimsIdentity(user, authenticationType, issuer);
     }
 

@@ -162,7 +162,7 @@ namespace Telerik.Security.Authentication {
 
 
         private static ulong GenerateTimeStamp() {
-            var secondsSinceEpoch = DateTime.UtcNow - new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
+            var secondsSinceEpoch = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
             return Convert.ToUInt64(secondsSinceEpoch.TotalSeconds);
         }
 
@@ -264,7 +264,7 @@ namespace Telerik.Security.Authentication {
         }
 
         protected virtual IClaimsPrincipal ValidateVerificationCode(HttpContext context, SecurityTokenRequestMessage msg) {
-            var cacheItem = ((ValidationCodeCacheItem)Cache[msg.VerificationCode]);
+            var cacheItem = (ValidationCodeCacheItem)Cache[msg.VerificationCode];
             if (cacheItem == null) {
                 ReturnError(context, msg, "expired_verification_code");
                 return null;

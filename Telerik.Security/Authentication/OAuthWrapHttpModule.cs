@@ -100,9 +100,7 @@ namespace Telerik.Security.Authentication
             }
 
             var section = Config.Get<SecurityConfig>();
-            var issuerConfig = section.SecurityTokenIssuers[issuerUri];
-
-            return issuerConfig;
+            return section.SecurityTokenIssuers[issuerUri];
         }
 
         /// <summary>
@@ -466,9 +464,7 @@ namespace Telerik.Security.Authentication
         protected virtual string GetRequestUrl(HttpContext context, string callback)
         {
             var message = this.CreateSignInRequest(context, callback);
-            var requestUrl = message.GetRequestUrl();
-
-            return requestUrl;
+            return message.GetRequestUrl();
         }
 
         protected virtual WrapSignInRequestMessage CreateSignInRequest(HttpContext context, string callback)

@@ -86,8 +86,7 @@ namespace Telerik.Security.Authentication {
             else {
                 var asm = typeof(SignInFormHandler).Assembly;
                 string status = asm.GetManifestResourceString("Telerik.Security.Authentication.LoginStatus.htm");
-                var content = status.Arrange(username, signOutUrl);
-                context.Response.Write(content);
+                context.Response.Write(status.Arrange(username, signOutUrl));
             }
         }
     }

@@ -23,8 +23,7 @@ namespace Telerik.Security.Authentication
             var clause = keyIdentifierClause as KeyNameIdentifierClause;
             if (clause != null)
             {
-                string keyName = clause.KeyName;
-                return keyMap.TryGetValue(keyName, out key);
+                return keyMap.TryGetValue(clause.KeyName, out key);
             }
 
             key = null;

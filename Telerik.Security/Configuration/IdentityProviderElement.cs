@@ -65,7 +65,7 @@ namespace Telerik.Security.Configuration {
     }
 
     [ConfigurationProperty("identityProviderHandler", IsRequired=true)]
-    [TypeConverter(typeof(Telerik.Platform.Core.Converters.StringTypeConverter))]
+    [TypeConverter(typeof(StringTypeConverter))]
     public virtual Type IdentityProviderHandler {
       get {
         return (Type)this["identityProviderHandler"];

@@ -209,9 +209,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 			var issuerUrl = Sys.Resolve<IssuerHttpHandler>(scheme.ToLowerInvariant()).GetCallbackUrl(relyingParty, callback, state);
 
 			string sessionHash = SecurityManager.ComputeSha256Hash(ClaimsManager.GetSessionId(context, false));
-			string completeState = Convert.ToBase64String(Encoding.UTF8.GetBytes(issuerUrl + @"::" + sessionHash));
-
-			return completeState;
+			return Convert.ToBase64String(Encoding.UTF8.GetBytes(issuerUrl + @"::" + sessionHash));
 		}
 
 		private string[] DecodeCompleteState(HttpContext context)
@@ -232,9 +230,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 			}
 			string decodedState = Encoding.UTF8.GetString(decodedBytes);
 
-			string[] decodedStateData = decodedState.Split(sep, StringSplitOptions.None);
-
-			return decodedStateData;
+			return decodedState.Split(sep, StringSplitOptions.None);
 		}
 
 		public override string GetInitialUrl(HttpContext context, RelyingPartyElement relyingParty, string scheme, string callback, string state)

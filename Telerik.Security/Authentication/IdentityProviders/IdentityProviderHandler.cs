@@ -207,7 +207,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
         {
             NameValueCollection queryString = context.Request.QueryString;
 
-            string realm = context.Request.QueryString["client_id"];
+            string realm = queryString["client_id"];
 
             if (!realm.IsNullOrEmpty())
             {

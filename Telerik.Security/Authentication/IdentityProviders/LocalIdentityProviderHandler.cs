@@ -22,12 +22,12 @@ namespace Telerik.Security.Authentication.IdentityProviders
 
         protected override void ProcessIdentityProviderResponse(HttpContext context)
         {
-            throw new System.NotSupportedException();
+            throw new NotSupportedException();
         }
 
         public override string GetInitialUrl(HttpContext context, RelyingPartyElement relyingParty, string scheme, string callback, string state)
         {
-            throw new System.NotSupportedException();
+            throw new NotSupportedException();
         }
 
         protected override string GetIssuerUrl(HttpContext context)
@@ -77,7 +77,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
             var signInFormUri = new Uri(context.Request.Url, GetSignInFormUrl(config));
             loginUrl.Append(signInFormUri.AbsoluteUri).Append("?ReturnUrl=").Append(callbackUrl.UrlEncode());
 
-            var info = new IdentityProviderInfo()
+            return new IdentityProviderInfo()
             {
                 Name = config.Name,
                 DisplayName = config.DisplayName.IsNullOrEmpty() ? config.Name : config.DisplayName,
@@ -85,8 +85,6 @@ namespace Telerik.Security.Authentication.IdentityProviders
                 LogoutUrl = config.LogoutUrl,
                 ImageUrl = config.ImageUrl
             };
-
-            return info;
         }
     }
 }

@@ -54,8 +54,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
 
             // The scheme is lower-cased before lookup, so "SWT" and "swt" resolve the same
             // registered handler.
-            IssuerHttpHandler issuerHandler = Sys.Resolve<IssuerHttpHandler>(scheme.ToLowerInvariant());
-            return issuerHandler.GetCallbackUrl(relyingParty, callback, state);
+            return Sys.Resolve<IssuerHttpHandler>(scheme.ToLowerInvariant()).GetCallbackUrl(relyingParty, callback, state);
         }
     }
 }

@@ -42,14 +42,14 @@ namespace Telerik.Security.Authentication.IdentityProviders
 		        var config = this.GetConfig();
 		        var query = context.Request.QueryString;
 		        var token = query["oauth_token"];
-		        var item = (YahooHandler.SessionItem)Cache[token];
+		        var item = (SessionItem)Cache[token];
 		        if (item == null)
 			        throw new HttpException(400, "Authentication session has expired.");
 		        Cache.Remove(token);
 		        var callbackUrl = new Uri(HttpContext.Current.Request.Url, this.Url).AbsoluteUri;
 		        var values = new NameValueCollection();
 		        values["oauth_nonce"] = SecurityManager.GetRandomKey(32);
-		        values["oauth_timestamp"] = Math.Floor((DateTime.UtcNow - YahooHandler.epoch).TotalSeconds).ToString();
+		        values["oauth_timestamp"] = Math.Floor((DateTime.UtcNow - epoch).TotalSeconds).ToString();
 		        values["oauth_consumer_key"] = config.ClientId;
 		        values["oauth_signature_method"] = "plaintext";
 		        values["oauth_signature"] = config.ClientSecret + "%26" + item.TokenSecret;
@@ -76,7 +76,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
         protected override string GetIssuerUrl(HttpContext context)
         {
 	        string token = context.Request.QueryString["oauth_token"];
-	        var item = (YahooHandler.SessionItem)Cache[token];
+	        var item = (SessionItem)Cache[token];
 	        if (item != null)
 		        return Encoding.UTF8.GetString(Convert.FromBase64String(item.StateToken));
 	        return String.Empty;
@@ -132,12 +132,12 @@ namespace Telerik.Security.Authentication.IdentityProviders
 			string consumerKey = config.ClientId;
             string consumerSecret = config.ClientSecret;
             string nonce = SecurityManager.GetRandomKey(32);
-            string timestamp = Math.Floor((DateTime.UtcNow - YahooHandler.epoch).TotalSeconds).ToString();
+            string timestamp = Math.Floor((DateTime.UtcNow - epoch).TotalSeconds).ToString();
             string token = query["oauth_token"];
             string secretToken = query["oauth_token_secret"];
 			
 			string signatureBase = this.GenerateSignatureBase("GET", url, consumerKey, token, timestamp, nonce);
-			string signature = YahooHandler.GenerateSignature(consumerSecret, secretToken, signatureBase);
+			string signature = GenerateSignature(consumerSecret, secretToken, signatureBase);
 	        var values = new NameValueCollection();
 	        values["oauth_consumer_key"] = consumerKey;
 	        values["oauth_token"] = token.UrlEncode();
@@ -245,7 +245,7 @@ namespace Telerik.Security.Authentication.IdentityProviders
             string callbackUrl = new Uri(HttpContext.Current.Request.Url, this.Url).AbsoluteUri;
             var values = new NameValueCollection();
             values["oauth_nonce"] = SecurityManager.GetRandomKey(32);
-            values["oauth_timestamp"] = Math.Floor((DateTime.UtcNow - YahooHandler.epoch).TotalSeconds).ToString();
+            values["oauth_timestamp"] = Math.Floor((DateTime.UtcNow - epoch).TotalSeconds).ToString();
             values["oauth_consumer_key"] = config.ClientId;
 			values["oauth_signature_method"] = "plaintext";
 			values["oauth_signature"] = config.ClientSecret + "%26";

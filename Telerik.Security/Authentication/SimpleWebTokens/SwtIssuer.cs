@@ -20,14 +20,13 @@ namespace Telerik.Security.Authentication.SimpleWebTokens {
         }
 
         protected override Scope GetScope(IClaimsPrincipal principal, RequestSecurityToken request) {
-            var scope = new Scope {
+            return new Scope {
                 AppliesToAddress = request.AppliesTo.Uri.OriginalString,
                 ReplyToAddress = request.ReplyTo,
                 TokenEncryptionRequired = false,
                 SymmetricKeyEncryptionRequired = false,
                 SigningCredentials = new SymmetricSigningCredentials(request.BinaryExchange.BinaryData)
             };
-            return scope;
         }
     }
 }
