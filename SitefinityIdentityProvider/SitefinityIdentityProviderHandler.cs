@@ -100,12 +100,12 @@ namespace SitefinityIdentityProvider
         {
             var swt = securityToken as SimpleWebToken;
             var claims = new NameValueCollection();
-            var primaryIdCliam = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/privatepersonalidentifier";
-            claims[primaryIdCliam] = swt.Claims.Where(c => c.ClaimType == "http://schemas.sitefinity.com/ws/2011/06/identity/claims/userid").First().Value;
-            var nameCliam = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name";
-            claims[nameCliam] = swt.Claims.Where(c => c.ClaimType == nameCliam).First().Value;
-            var emailCliam = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress";
-            claims[emailCliam] = claims[nameCliam] + "@test.com";
+            var primaryIdClaim = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/privatepersonalidentifier";
+            claims[primaryIdClaim] = swt.Claims.Where(c => c.ClaimType == "http://schemas.sitefinity.com/ws/2011/06/identity/claims/userid").First().Value;
+            var nameClaim = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name";
+            claims[nameClaim] = swt.Claims.Where(c => c.ClaimType == nameClaim).First().Value;
+            var emailClaim = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress";
+            claims[emailClaim] = claims[nameClaim] + "@test.com";
             var authorizedClaims = ClaimsManager.GetClaimsPrincipal(this.ProviderName, claims);
             this.SetAuthCookie(context, authorizedClaims, false);
         }
@@ -118,8 +118,8 @@ namespace SitefinityIdentityProvider
         {
             string tokenType;
             string[] removeParams;
-            var jsonToken = this.GetRawToken(context.Request.QueryString, out tokenType, out removeParams);
-            var simpleReader = WrapInsideBinarySecurityToken(jsonToken);
+            var rawToken = this.GetRawToken(context.Request.QueryString, out tokenType, out removeParams);
+            var simpleReader = WrapInsideBinarySecurityToken(rawToken);
             return this.ReadToken(simpleReader);
         }
 
@@ -140,9 +140,9 @@ namespace SitefinityIdentityProvider
             return handler.ReadToken(reader);
         }
 
-        private string GetRawToken(NameValueCollection colleciton, out string tokenType, out string[] removeParams)
+        private string GetRawToken(NameValueCollection collection, out string tokenType, out string[] removeParams)
         {
-            string value = colleciton["Authorization"];
+            string value = collection["Authorization"];
             if (!string.IsNullOrEmpty(value) && value.StartsWith("WRAP access_token=", StringComparison.OrdinalIgnoreCase))
             {
                 removeParams = null;
@@ -152,13 +152,13 @@ namespace SitefinityIdentityProvider
             }
 
             tokenType = SwtWrapParam;
-            value = colleciton[tokenType];
+            value = collection[tokenType];
 
             if (!string.IsNullOrEmpty(value))
             {
                 removeParams = new[] { SwtWrapParam, "wrap_access_token_expires_in", "wrap_deflated" };
 
-                if ("true".Equals(colleciton["wrap_deflated"], StringComparison.OrdinalIgnoreCase))
+                if ("true".Equals(collection["wrap_deflated"], StringComparison.OrdinalIgnoreCase))
                 {
                     var bytes = Convert.FromBase64String(value);
                     value = InflateString(bytes);

@@ -19,7 +19,7 @@ namespace Telerik.Security.Authentication
     /// </summary>
     public class ClaimsResolver
     {
-        private const string MissingCalim = "The claim \"{0}\" is required.";
+        private const string MissingClaim = "The claim \"{0}\" is required.";
         
 
         #region Authentication
@@ -217,13 +217,13 @@ namespace Telerik.Security.Authentication
 
             if (nameIdentifier.IsNullOrEmpty())
             {
-                throw new ArgumentException(MissingCalim.Arrange("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/privatepersonalidentifier"), "claims");
+                throw new ArgumentException(MissingClaim.Arrange("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/privatepersonalidentifier"), "claims");
             }
 
             claimValue = claims["http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name"];
             if (claimValue.IsNullOrEmpty())
             {
-                throw new ArgumentException(MissingCalim.Arrange("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name"), "claims");
+                throw new ArgumentException(MissingClaim.Arrange("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name"), "claims");
             }
 
             // Sets the domain. Default is null so the default provider is used.

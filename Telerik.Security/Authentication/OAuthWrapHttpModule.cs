@@ -48,7 +48,7 @@ namespace Telerik.Security.Authentication
 
         private readonly FederatedServiceCredentials wifCredentials = new FederatedServiceCredentials(FederatedAuthentication.ServiceConfiguration);
 
-        private static volatile bool initilized;
+        private static volatile bool initialized;
         private static readonly object syncLock = new object();
         private TokenIssuerElement issuerConfig;
         
@@ -110,14 +110,14 @@ namespace Telerik.Security.Authentication
         protected override void InitializeModule(HttpApplication context)
         {
             //singleton initialization of ServiceConfiguration
-            if (!initilized)
+            if (!initialized)
             {
                 bool lockTaken = false;
 
                 try
                 {
                     Monitor.Enter(syncLock, ref lockTaken);
-                    if (!initilized)
+                    if (!initialized)
                     {
                         var cookieTransforms =
                             new List<CookieTransform>
@@ -132,7 +132,7 @@ namespace Telerik.Security.Authentication
                         var sttWithCache = new SessionSecurityTokenHandler(cookieTransforms.AsReadOnly(), cache, TimeSpan.FromHours(10));
                         FederatedAuthentication.ServiceConfiguration.SecurityTokenHandlers.AddOrReplace(sttWithCache);
 
-                        initilized = true;
+                        initialized = true;
                     }
                 }
                 finally

@@ -36,13 +36,13 @@ namespace Telerik.Security.Authentication.IdentityProviders
 				string absoluteUrl = new Uri(HttpContext.Current.Request.Url, this.Url).AbsoluteUri;
 
 				// Build the post data.
-				var sb = new NameValueCollection();
-				sb["client_id"] = idp.ClientId.UrlEncode();
-				sb["client_secret"] = idp.ClientSecret.UrlEncode();
-				sb["code"] = context.Request.QueryString["code"].UrlEncode();
-				sb["redirect_uri"] = absoluteUrl.UrlEncode();
-				sb["grant_type"] = "authorization_code";
-				var data = Encoding.UTF8.GetBytes(sb.ToQueryString(false, false));
+				var formValues = new NameValueCollection();
+				formValues["client_id"] = idp.ClientId.UrlEncode();
+				formValues["client_secret"] = idp.ClientSecret.UrlEncode();
+				formValues["code"] = context.Request.QueryString["code"].UrlEncode();
+				formValues["redirect_uri"] = absoluteUrl.UrlEncode();
+				formValues["grant_type"] = "authorization_code";
+				var data = Encoding.UTF8.GetBytes(formValues.ToQueryString(false, false));
 
 				string url = this.GetAccessTokenUrl(idp);
 				string responseText;

@@ -25,13 +25,13 @@ namespace Telerik.Security.Authentication.IdentityProviders
                 var encodedReturnUrl = (string)context.Request.RequestContext.RouteData.Values["Params"];
                 if (encodedReturnUrl.IsNullOrEmpty()) throw new HttpException(400, "Invalid request state.");
 
-                var state = new Uri(HttpContext.Current.Request.Url, Url).AbsoluteUri + "/" + encodedReturnUrl.UrlEncode();
+                var redirectUri = new Uri(HttpContext.Current.Request.Url, Url).AbsoluteUri + "/" + encodedReturnUrl.UrlEncode();
  
                 var reqParams = new NameValueCollection();
                 reqParams["client_id"] = config.ClientId.UrlEncode();
                 reqParams["client_secret"] = config.ClientSecret.UrlEncode();
                 reqParams["code"] = context.Request.QueryString["code"].UrlEncode();
-                reqParams["redirect_uri"] = state.UrlEncode();
+                reqParams["redirect_uri"] = redirectUri.UrlEncode();
                 reqParams["grant_type"] = "authorization_code";
 
                 var data = System.Text.Encoding.UTF8.GetBytes(reqParams.ToQueryString(false, false));
@@ -80,13 +80,13 @@ namespace Telerik.Security.Authentication.IdentityProviders
                 var serializer = new JavaScriptSerializer();
                 serializer.RegisterConverters(new[] { new JsonConverter() });
                 dynamic responseObj = serializer.Deserialize(responseText, typeof(object));
-                var form = new NameValueCollection();
-                form[Microsoft.IdentityModel.Claims.ClaimTypes.PPID] = responseObj.id;
-                form[Microsoft.IdentityModel.Claims.ClaimTypes.Name] = responseObj.name;
-                form[Microsoft.IdentityModel.Claims.ClaimTypes.Email] = responseObj.emails.account;
-                form[Microsoft.IdentityModel.Claims.ClaimTypes.GivenName] = responseObj.first_name;
-                form[Microsoft.IdentityModel.Claims.ClaimTypes.Surname] = responseObj.last_name;
-                var principal = ClaimsManager.GetClaimsPrincipal(ProviderName, form);
+                var profileInfo = new NameValueCollection();
+                profileInfo[Microsoft.IdentityModel.Claims.ClaimTypes.PPID] = responseObj.id;
+                profileInfo[Microsoft.IdentityModel.Claims.ClaimTypes.Name] = responseObj.name;
+                profileInfo[Microsoft.IdentityModel.Claims.ClaimTypes.Email] = responseObj.emails.account;
+                profileInfo[Microsoft.IdentityModel.Claims.ClaimTypes.GivenName] = responseObj.first_name;
+                profileInfo[Microsoft.IdentityModel.Claims.ClaimTypes.Surname] = responseObj.last_name;
+                var principal = ClaimsManager.GetClaimsPrincipal(ProviderName, profileInfo);
                 
                 SetAuthCookie(context, principal, false);
             }

@@ -15,11 +15,11 @@ namespace Telerik.Security.Authentication.IdentityProviders
     {
         public static Uri CleanUri(Uri uri)
         {
-            string correctName = uri.OriginalString;
+            string uriString = uri.OriginalString;
             // Only one ampersand is removed, so "a?x=1&&" becomes "a?x=1&".
-            if (correctName.EndsWith("&"))
+            if (uriString.EndsWith("&"))
             {
-                return new Uri(correctName.Substring(0, correctName.Length - 1));
+                return new Uri(uriString.Substring(0, uriString.Length - 1));
             }
 
             return uri;

@@ -151,8 +151,8 @@ namespace Telerik.Security.Authentication.IdentityProviders
             var result = httpClient.Request(url + values.ToQueryString(true, false), out responseBody, out responseHeaders, null, "GET", String.Empty, null);
             if (HttpStatusCode.OK == result)
             {
-                var identity = this.GetClaimsPrincipal(responseBody);
-                this.SetAuthCookie(context, identity, false);
+                var principal = this.GetClaimsPrincipal(responseBody);
+                this.SetAuthCookie(context, principal, false);
             }
             else
                 throw new HttpException(400, "Error validating access token. Yahoo returned the following response: " + responseBody);
